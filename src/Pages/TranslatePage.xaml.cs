@@ -423,7 +423,7 @@ namespace fenvolix.Pages
 
         private void RenameTranslationFiles()
         {
-            
+            WindowUtils.ShowRenameWindow(_currentAudioFilePath);
         }
 
         public async Task HandleTranslationStateChange(string action)
@@ -1066,6 +1066,12 @@ namespace fenvolix.Pages
 
             [JsonPropertyName("languageName")]
             public string LanguageName { get; set; } = string.Empty;
+
+            [JsonPropertyName("languageName_en")]
+            public string languageNameEn { get; set; } = string.Empty;
+
+            [JsonPropertyName("languageName_zh-TW")]
+            public string languageNameZhTW { get; set; } = string.Empty;
 
             [JsonPropertyName("languageInitial")]
             public string LanguageInitial { get; set; } = string.Empty;
@@ -2143,15 +2149,16 @@ namespace fenvolix.Pages
                     throw new Exception(LanguageManager.GetLanguageByKey("TranslatePage_LanguageConfigError"));
                 }
 
-                // Names are compared exactly. A comma-joined multi-language label or "Auto"
-                // matches only if the lists contain that exact text.
-                var sourceLanguage = sourceLanguages.FirstOrDefault(lang => lang.LanguageName == languageName);
+                // Names are compared exactly, in each of the three interface languages, since the
+                // dialog shows and saves the name of the current one. A comma-joined
+                // multi-language label or "Auto" matches only if the lists contain that exact text.
+                var sourceLanguage = sourceLanguages.FirstOrDefault(lang => lang.LanguageName == languageName || lang.languageNameEn == languageName || lang.languageNameZhTW == languageName);
                 if (sourceLanguage != null)
                 {
                     return sourceLanguage.LanguageCode;
                 }
 
-                var targetLanguage = targetLanguages.FirstOrDefault(lang => lang.LanguageName == languageName);
+                var targetLanguage = targetLanguages.FirstOrDefault(lang => lang.LanguageName == languageName || lang.languageNameEn == languageName || lang.languageNameZhTW == languageName);
                 if (targetLanguage != null)
                 {
                     return targetLanguage.LanguageCode;
