@@ -64,13 +64,13 @@ namespace Microsoft.CognitiveServices.Speech
 
     public class SpeechRecognitionResult
     {
-        public ResultReason Reason { get; internal set; }
-        public string Text { get; internal set; }
+        public ResultReason Reason { get; }
+        public string Text { get; }
     }
 
     public class SpeechRecognitionEventArgs : EventArgs
     {
-        public SpeechRecognitionResult Result { get; internal set; }
+        public SpeechRecognitionResult Result { get; }
     }
 
     public class SpeechRecognitionCanceledEventArgs : EventArgs
@@ -190,14 +190,14 @@ namespace Microsoft.CognitiveServices.Speech.Translation
 
     public class TranslationRecognitionResult
     {
-        public ResultReason Reason { get; internal set; }
-        public string Text { get; internal set; }
-        public IReadOnlyDictionary<string, string> Translations { get; internal set; }
+        public ResultReason Reason { get; }
+        public string Text { get; }
+        public IReadOnlyDictionary<string, string> Translations { get; }
     }
 
     public class TranslationRecognitionEventArgs : EventArgs
     {
-        public TranslationRecognitionResult Result { get; internal set; }
+        public TranslationRecognitionResult Result { get; }
     }
 
     public class TranslationRecognitionCanceledEventArgs : EventArgs
