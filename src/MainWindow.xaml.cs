@@ -28,6 +28,8 @@ namespace fenvolix
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            // 切换界面语言时 CloseAllActivityWin 会把它置为 false，新主窗口关闭时须能退出程序
+            SystemInfoUtils.CloseExit = true;
             UpdateBalance(false);
             UpdateWindow.CheckUpdate(false, this);
         }

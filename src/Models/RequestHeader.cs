@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Web;
 using fenvolix.Constants;
 using fenvolix.Properties;
 
@@ -22,7 +23,7 @@ namespace fenvolix.Models
             header._properties["ipAddr"] = Dns.GetHostAddresses(Dns.GetHostName())
                 .FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork)?.ToString() ?? string.Empty;
             header._properties["language"] = Settings.Default.Language;
-            header._properties["osId"] = Environment.MachineName;
+            header._properties["osId"] = HttpUtility.UrlEncode(Environment.MachineName);
             header._properties["osModel"] = RuntimeInformation.OSArchitecture.ToString();
             header._properties["osType"] = "Windows";
             header._properties["osVer"] = Environment.OSVersion.VersionString;
