@@ -134,7 +134,7 @@ namespace fenvolix.Properties
         }
 
         // 后端地址，默认指向本机的后端替身（stubs/backend）
-        [UserScopedSetting, DefaultSettingValue("http://127.0.0.1:5080")]
+        [UserScopedSetting, DefaultSettingValue("http://localhost:5080")]
         public string ApiDomain
         {
             get => (string)this[nameof(ApiDomain)];

@@ -1,5 +1,5 @@
 // Stand-in for the program's own backend, which can't be had here: a small HTTP server on
-// 127.0.0.1:5080, the address that the ApiDomain setting names by default. It speaks the
+// localhost:5080, the address that the ApiDomain setting names by default. It speaks the
 // program's protocol (the "dt"/"m5" envelope and its headers) and answers each path the program
 // calls from the request it gets. Billing is not rebuilt: every credential, keep-alive and
 // metering request is answered unpaid (DIA001), and the balance has no time left.
@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -30,11 +31,14 @@ var regions = new JsonArray(
     new JsonObject { ["regionCode"] = "japaneast", ["regionExplain"] = "日本东部" },
     new JsonObject { ["regionCode"] = "westeurope", ["regionExplain"] = "西欧" },
     new JsonObject { ["regionCode"] = "eastus", ["regionExplain"] = "美国东部" });
+// The two lists that the program embeds: recognition locales (source) and translation languages (target)
+var sourceList = EmbeddedResourceManager.ReadEmbeddedResourceJson<JsonArray>("translateSourceLanguage.json");
+var targetList = EmbeddedResourceManager.ReadEmbeddedResourceJson<JsonArray>("translateTargetLanguage.json");
 
 var listener = new HttpListener();
-listener.Prefixes.Add("http://127.0.0.1:5080/");
+listener.Prefixes.Add("http://localhost:5080/");
 listener.Start();
-Console.WriteLine("backend stand-in listening on http://127.0.0.1:5080/");
+Console.WriteLine("backend stand-in listening on http://localhost:5080/");
 
 while (true)
 {
@@ -47,7 +51,7 @@ while (true)
         string json = SymmetryEncryptUtil.Decrypt((string)envelope["dt"]);
         reply = SymmetryEncryptUtil.GetMD5(json) != (string)envelope["m5"]
             ? Fail("DIA002", "数据校验失败")
-            : Answer(path, context.Request.Headers["tk"], JsonNode.Parse(json));
+            : Answer(path, context.Request.Headers["tk"], context.Request.Headers["language"], JsonNode.Parse(json));
     }
     catch (Exception ex)
     {
@@ -61,7 +65,7 @@ while (true)
     context.Response.Close();
 }
 
-JsonObject Answer(string path, string tk, JsonNode request)
+JsonObject Answer(string path, string tk, string language, JsonNode request)
 {
     if (path == "/meInfo/login")
     {
@@ -109,17 +113,33 @@ JsonObject Answer(string path, string tk, JsonNode request)
             regionCodes[tk] = (string)request["regionCode"];
             return Success(new JsonObject { ["regionCode"] = regionCodes[tk] });
         case "/transLangue/switchLanguage":
+            // 新源语言：目标语言对应的第一个识别语言；新目标语言：源语言对应的翻译语言
+            var newSource = sourceList.FirstOrDefault(e => TranslationCode((string)e["languageCode"]) == (string)request["toCode"]);
+            var newTarget = targetList.FirstOrDefault(e => (string)e["languageCode"] == TranslationCode((string)request["fromCode"]));
+            if (newSource == null || newTarget == null)
+            {
+                return Fail("DIA002", $"{request["fromCodeName"]}与{request["toCodeName"]}无法互换");
+            }
+            string nameKey = language switch { "en" => "languageName_en", "zh-TW" => "languageName_zh-TW", _ => "languageName" };
             return Success(new JsonObject
             {
-                ["fromCode"] = request["toCode"]?.DeepClone(),
-                ["fromCodeName"] = request["toCodeName"]?.DeepClone(),
-                ["toCode"] = request["fromCode"]?.DeepClone(),
-                ["toCodeName"] = request["fromCodeName"]?.DeepClone()
+                ["fromCode"] = newSource["languageCode"].DeepClone(),
+                ["fromCodeName"] = newSource[nameKey].DeepClone(),
+                ["toCode"] = newTarget["languageCode"].DeepClone(),
+                ["toCodeName"] = newTarget[nameKey].DeepClone()
             });
         default:
             return Fail("DIA404", "未知接口: " + path);
     }
 }
+
+// 识别语言对应的翻译语言：zh-CN → zh-Hans，zh-TW、zh-HK → zh-Hant，其余取 "-" 之前的部分（en-GB → en）
+string TranslationCode(string sourceCode) => sourceCode switch
+{
+    "zh-CN" => "zh-Hans",
+    "zh-TW" or "zh-HK" => "zh-Hant",
+    _ => sourceCode?.Split('-')[0]
+};
 
 JsonObject Success(JsonNode dt) => new JsonObject
 {
