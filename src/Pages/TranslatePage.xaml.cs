@@ -1068,10 +1068,10 @@ namespace fenvolix.Pages
             public string LanguageName { get; set; } = string.Empty;
 
             [JsonPropertyName("languageName_en")]
-            public string languageNameEn { get; set; } = string.Empty;
+            public string LanguageNameEn { get; set; } = string.Empty;
 
             [JsonPropertyName("languageName_zh-TW")]
-            public string languageNameZhTW { get; set; } = string.Empty;
+            public string LanguageNameZhTW { get; set; } = string.Empty;
 
             [JsonPropertyName("languageInitial")]
             public string LanguageInitial { get; set; } = string.Empty;
@@ -2152,13 +2152,13 @@ namespace fenvolix.Pages
                 // Names are compared exactly, in each of the three interface languages, since the
                 // dialog shows and saves the name of the current one. A comma-joined
                 // multi-language label or "Auto" matches only if the lists contain that exact text.
-                var sourceLanguage = sourceLanguages.FirstOrDefault(lang => lang.LanguageName == languageName || lang.languageNameEn == languageName || lang.languageNameZhTW == languageName);
+                var sourceLanguage = sourceLanguages.FirstOrDefault(lang => lang.LanguageName == languageName || lang.LanguageNameEn == languageName || lang.LanguageNameZhTW == languageName);
                 if (sourceLanguage != null)
                 {
                     return sourceLanguage.LanguageCode;
                 }
 
-                var targetLanguage = targetLanguages.FirstOrDefault(lang => lang.LanguageName == languageName || lang.languageNameEn == languageName || lang.languageNameZhTW == languageName);
+                var targetLanguage = targetLanguages.FirstOrDefault(lang => lang.LanguageName == languageName || lang.LanguageNameEn == languageName || lang.LanguageNameZhTW == languageName);
                 if (targetLanguage != null)
                 {
                     return targetLanguage.LanguageCode;
