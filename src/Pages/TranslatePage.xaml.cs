@@ -318,13 +318,17 @@ namespace fenvolix.Pages
                 }
 
                 // Flushing before Dispose lets the encoder write its final frames, so the MP3 on
-                // disk is complete before CheckAndDeleteSmallFile measures it.
-                if (_currentMp3Writer != null)
+                // disk is complete before CheckAndDeleteSmallFile measures it. The writer lock
+                // keeps a buffer that the capture thread is still writing out of the way.
+                lock (_audioWriterLock)
                 {
-                    // 确保数据写入磁盘
-                    _currentMp3Writer.Flush();
-                    _currentMp3Writer.Dispose();
-                    _currentMp3Writer = null;
+                    if (_currentMp3Writer != null)
+                    {
+                        // 确保数据写入磁盘
+                        _currentMp3Writer.Flush();
+                        _currentMp3Writer.Dispose();
+                        _currentMp3Writer = null;
+                    }
                 }
 
                 if (_currentTextWriter != null)
@@ -1324,7 +1328,6 @@ namespace fenvolix.Pages
                                 ResizeMode = ResizeMode.CanResizeWithGrip,
                                 ShowInTaskbar = true,
                                 Content = this,
-                                Visibility = Visibility.Visible,
                                 Background = Brushes.Transparent,
                                 AllowsTransparency = true,
                                 Opacity = OpacitySlider.Value,
@@ -1365,7 +1368,9 @@ namespace fenvolix.Pages
                             TopToolbar.Visibility = Visibility.Visible;
                             _isToolbarVisible = true;
 
-                            
+                            // Shown only after setup: AllowsTransparency can't change once the
+                            // window is shown.
+                            _floatWindow.Show();
                         }
                         else
                         {
@@ -2081,8 +2086,8 @@ namespace fenvolix.Pages
 
         /// <summary>
         /// Order: mark running and start timers, read language codes, clear history, then start
-        /// capture and recognition. On failure only the start button is re-enabled and the
-        /// exception goes to the caller.
+        /// capture and recognition. On failure the session is marked stopped, the timers stop, the
+        /// start button is re-enabled and the exception goes to the caller.
         /// </summary>
         private async Task InitializeTranslation()
         {
@@ -2126,6 +2131,9 @@ namespace fenvolix.Pages
             }
             catch (Exception)
             {
+                _isTranslating = false;
+                _statusTimer.Stop();
+                _keepupTimer.Stop();
                 StartButton.IsEnabled = true;
                 throw;
             }
@@ -2222,7 +2230,9 @@ namespace fenvolix.Pages
                 ChangeTransparency(FloatWindowToggle.IsChecked == true ? OpacitySlider.Value : 0.9);
 
                 // 更新字体和颜色
-                string subtitleType = Properties.Settings.Default.SubtitleType;
+                // Mode 5 has no translation lines, so it ignores SubtitleType as AddTranslationResult
+                // does and takes the bilingual default, which hides them.
+                string subtitleType = _costType == "5" ? string.Empty : Properties.Settings.Default.SubtitleType;
                 var sourceTextBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Properties.Settings.Default.OriginalTextColor));
                 var translatedTextBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Properties.Settings.Default.TranslationTextColor));
                 double fontSize = Convert.ToDouble(Properties.Settings.Default.FontSize);
@@ -2315,7 +2325,7 @@ namespace fenvolix.Pages
                 if (PreviewSourceText != null && PreviewTranslatedText != null)
                 {
                     // 根据当前所选字幕模式，修改 现有文本内容
-                    switch (Properties.Settings.Default.SubtitleType)
+                    switch (subtitleType)
                     {
                         case "Original":
                             // 原文模式，隐藏译文
