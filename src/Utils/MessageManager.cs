@@ -412,6 +412,12 @@ namespace fenvolix.Utils
                 var parent = VisualTreeHelper.GetParent(element);
                 if (parent is Panel parentPanel)
                 {
+                    // The new Grid takes the element's place in its parent: same index, row and
+                    // column.
+                    int index = parentPanel.Children.IndexOf(element);
+                    Grid.SetRow(newGrid, Grid.GetRow(element));
+                    Grid.SetColumn(newGrid, Grid.GetColumn(element));
+
                     // 从原父级移除
                     parentPanel.Children.Remove(element);
                     
@@ -419,7 +425,7 @@ namespace fenvolix.Utils
                     newGrid.Children.Add(element);
                     
                     // 将Grid添加回原父级
-                    parentPanel.Children.Add(newGrid);
+                    parentPanel.Children.Insert(index, newGrid);
                 }
                 else if (element is FrameworkElement fe)
                 {
@@ -434,6 +440,11 @@ namespace fenvolix.Utils
                     }
                     else
                     {
+                        // A page's root is detached the same way, by giving the page the Grid.
+                        if (fe.Parent is Page page)
+                        {
+                            page.Content = newGrid;
+                        }
                         newGrid.Children.Add(element);
                     }
                 }
