@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using System.Threading;
 
@@ -37,20 +38,29 @@ namespace fenvolix.Utils
                 }
 
                 // 如果有另一个线程正在初始化，等待它完成
-                if (_initTask != null)
+                var sharedTask = _initTask;
+                if (sharedTask != null)
                 {
                     try
                     {
-                        // If the shared task fails, the error is logged and _initTask is cleared.
-                        // Execution then falls through so this caller can try to start a fresh
-                        // initialization.
-                        return await _initTask;
+                        // If the shared task fails, the error is logged and, unless a retry has
+                        // already replaced it, both fields are cleared. Execution then falls
+                        // through so this caller can start a fresh initialization or await the
+                        // retry.
+                        return await sharedTask;
                     }
                     catch (Exception ex)
                     {
                         SystemInfoUtils.SaveErrInfo(ex);
                         // 如果任务失败，重置初始化状态
-                        _initTask = null;
+                        lock (_lock)
+                        {
+                            if (_initTask == sharedTask)
+                            {
+                                _initTask = null;
+                                _isInitialized = false;
+                            }
+                        }
                     }
                 }
 
@@ -111,7 +121,8 @@ namespace fenvolix.Utils
                                 // The UI-thread attempt is made at most once per process, because
                                 // _triedUiThreadInit is never cleared. If it fails, the error is
                                 // logged and the normal retry path follows.
-                                return await tcs.Task;
+                                _environment = await tcs.Task;
+                                return _environment;
                             }
                             catch (Exception uiEx)
                             {
@@ -133,8 +144,8 @@ namespace fenvolix.Utils
                     }
                 }
 
-                // Reached when no task exists but _isInitialized is still set, for example after
-                // the waiting branch above cleared _initTask on failure.
+                // Reached when the task that the lock above found was cleared before this check,
+                // because the caller that started it saw it fail.
                 throw new Exception("WebView2环境初始化失败: 初始化任务未正确创建");
             }
             catch (Exception ex)
@@ -177,10 +188,13 @@ namespace fenvolix.Utils
 
                             // 在STA线程上执行初始化
                             Task<CoreWebView2Environment> initTask = InitializeEnvironmentInternalAsync();
-                            // Blocking here is workable because the plain SynchronizationContext
-                            // set above posts continuations to the thread pool. The awaits inside
-                            // the init method therefore never need this thread to be free.
-                            initTask.Wait(); // 等待初始化完成
+                            // The plain SynchronizationContext set above posts the init method's
+                            // continuations to the thread pool, but the creation itself completes
+                            // through this thread's message queue. The thread therefore pumps
+                            // messages until the task ends, instead of blocking.
+                            var frame = new DispatcherFrame();
+                            initTask.ContinueWith(_ => frame.Dispatcher.BeginInvoke(new Action(() => frame.Continue = false)));
+                            Dispatcher.PushFrame(frame); // 等待初始化完成
 
                             // 设置结果
                             tcs.SetResult(initTask.Result);
