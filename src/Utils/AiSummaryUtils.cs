@@ -61,6 +61,12 @@ namespace fenvolix.Utils
                         currentBlock = line;
                     }
 
+                    // The last block counts too when no blank line follows it.
+                    if (!string.IsNullOrEmpty(currentBlock))
+                    {
+                        processedContent.Add(currentBlock);
+                    }
+
                     // 处理每一行，移除[译文]前缀
                     for (int i = 0; i < processedContent.Count; i++)
                     {
@@ -78,8 +84,8 @@ namespace fenvolix.Utils
                         Console.WriteLine(processedLine);
                     }
 
-                    // This is empty when no non-empty line is ever followed by a blank line, such
-                    // as a file of only blank lines.
+                    // This is empty when the file has no non-empty line, such as a file of only
+                    // blank lines.
                     if (processedContent.Count <= 0)
                     {
                         MessageManager.Warning("没有翻译内容");
