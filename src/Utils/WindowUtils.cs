@@ -369,7 +369,9 @@ namespace fenvolix.Utils
             try
             {
                 // 使用Win32 API直接操作剪贴板
-                if (!OpenClipboard(IntPtr.Zero))
+                // Opened with this process's main window: with no window, EmptyClipboard leaves the
+                // clipboard without an owner and SetClipboardData fails.
+                if (!OpenClipboard(Process.GetCurrentProcess().MainWindowHandle))
                     return false;
 
                 try
@@ -388,7 +390,10 @@ namespace fenvolix.Utils
                     {
                         IntPtr ptr = GlobalLock(hGlobal);
                         if (ptr == IntPtr.Zero)
+                        {
+                            GlobalFree(hGlobal);
                             return false;
+                        }
 
                         try
                         {
@@ -405,14 +410,18 @@ namespace fenvolix.Utils
 
                         // 设置剪贴板数据
                         if (SetClipboardData(CF_UNICODETEXT, hGlobal) == IntPtr.Zero)
+                        {
+                            GlobalFree(hGlobal);
                             return false;
+                        }
 
                         return true;
                     }
                     catch
                     {
-                        // The block is freed only when an exception escapes. Once SetClipboardData
-                        // has succeeded the system owns the memory, and it must not be freed here.
+                        // The block is freed on every failure, here when an exception escapes.
+                        // Once SetClipboardData has succeeded the system owns the memory, and it
+                        // must not be freed.
                         GlobalFree(hGlobal);
                         throw;
                     }
@@ -887,12 +896,13 @@ namespace fenvolix.Utils
                     {
                         bestRegionFound = true;
                         // Regions without a successful sample are left out, and the lowest average
-                        // wins. For samples 120, 140 and 160 the average is 140.
-                        var avg = latencyStats
+                        // wins. For samples 120, 140 and 160 the average is 140. The samples are
+                        // read on the UI thread, where the probes add and remove them.
+                        var avg = await Application.Current.Dispatcher.InvokeAsync(() => latencyStats
                             .Where(kv => kv.Value.Count > 0)
                             .Select(kv => new { Region = kv.Key, AverageLatency = kv.Value.Average() })
                             .OrderBy(x => x.AverageLatency)
-                            .ToList();
+                            .ToList());
 
                         if (avg.Any())
                         {
