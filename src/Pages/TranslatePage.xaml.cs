@@ -82,7 +82,7 @@ namespace fenvolix.Pages
         /// Marker names that let ApplySettings tell source lines from translation lines.
         /// </summary>
         private string _sourceTextName = "sourceText";
-        private string _translatedText = "translatedText";
+        private string _translatedTextName = "translatedText";
         public Window _floatWindow;
         public bool IsTranslating => _isTranslating;
         public bool IsPaused => _isPaused;
@@ -120,12 +120,12 @@ namespace fenvolix.Pages
 
             MainScrollViewer.ScrollChanged += MainScrollViewer_ScrollChanged;
             MainScrollViewer.PreviewMouseWheel += MainScrollViewer_PreviewMouseWheel;
-            this.Loaded += TranslationPage_Loaded;
+            this.Loaded += TranslatePage_Loaded;
             // Applied once here; Loaded and the settings window apply later changes.
             ApplySettings();
         }
 
-        private void TranslationPage_Loaded(object sender, RoutedEventArgs e)
+        private void TranslatePage_Loaded(object sender, RoutedEventArgs e)
         {
             // Reload discards unsaved in-memory settings and re-reads the saved ones before colors
             // are set.
@@ -1662,7 +1662,7 @@ namespace fenvolix.Pages
                 FontSize = fontSize,
                 LineHeight = 20,
                 Cursor = System.Windows.Input.Cursors.Hand,
-                Name = _translatedText,
+                Name = _translatedTextName,
                 Tag = "2"
             };
             translationText.MouseLeftButtonDown += TextBlock_MouseLeftButtonDown;
@@ -2257,7 +2257,7 @@ namespace fenvolix.Pages
                                     // source color.
                                     textBlock.Foreground = sourceTextBrush;
                                 }
-                                else if (textBlock.Name == _translatedText)
+                                else if (textBlock.Name == _translatedTextName)
                                 {
                                     textBlock.Foreground = translatedTextBrush;
                                 }
@@ -2271,7 +2271,7 @@ namespace fenvolix.Pages
                                         {
                                             textBlock.Visibility = Visibility.Visible;
                                         }
-                                        else if (textBlock.Name == _translatedText)
+                                        else if (textBlock.Name == _translatedTextName)
                                         {
                                             textBlock.Visibility = Visibility.Collapsed;
                                         }
@@ -2282,7 +2282,7 @@ namespace fenvolix.Pages
                                         {
                                             textBlock.Visibility = Visibility.Collapsed;
                                         }
-                                        else if (textBlock.Name == _translatedText)
+                                        else if (textBlock.Name == _translatedTextName)
                                         {
                                             textBlock.Visibility = Visibility.Visible;
                                         }
@@ -2290,7 +2290,7 @@ namespace fenvolix.Pages
                                     default:
                                         // In mode 5 the bilingual default still hides translation
                                         // lines, matching AddTranslationResult.
-                                        if(_costType == "5" && textBlock.Name == _translatedText)
+                                        if(_costType == "5" && textBlock.Name == _translatedTextName)
                                         {
                                             textBlock.Visibility = Visibility.Collapsed;
                                             break;
@@ -2528,10 +2528,10 @@ namespace fenvolix.Pages
         /// </summary>
         private bool InitAzure(string ContinueFlag)
         {
-            bool boolFlag = false;
+            bool succeeded = false;
             if (!fenvolix.Utils.SystemInfoUtils.CheckVc_redist(true))
             {
-                return boolFlag;
+                return succeeded;
             }
             JObject paramKeepupSin = new JObject();
             paramKeepupSin["costType"] = _costType;
@@ -2572,7 +2572,7 @@ namespace fenvolix.Pages
                 else
                 {
                     MessageManager.Warning("不支持的翻译模式");
-                    boolFlag = false;
+                    succeeded = false;
                 }
                 HttpUtil.HttpPost(path, paramKeepKey, res2 =>
                 { 
@@ -2586,12 +2586,12 @@ namespace fenvolix.Pages
                     // The first keep-alive is sent as soon as credentials arrive, before
                     // recognition starts.
                     Keepup();
-                    boolFlag = true;
+                    succeeded = true;
                 }, null);
-            }, res => { boolFlag = false; });
-            // Only the callbacks set boolFlag. The returned value holds whatever they set before
+            }, res => { succeeded = false; });
+            // Only the callbacks set the flag. The returned value holds whatever they set before
             // HttpPost returned, and false if none ran by then.
-            return boolFlag;
+            return succeeded;
         }
 
         /// <summary>
@@ -2606,18 +2606,18 @@ namespace fenvolix.Pages
         }
 
         /// <summary>
-        /// Bili is the background opacity in 0..1. Example: 0.9 gives alpha 229. The preview uses
+        /// Takes the background opacity in 0..1. Example: 0.9 gives alpha 229. The preview uses
         /// (0.9 + 0.01) * 255 = 232, capped at 255 for 1.0, so it always stays at least as opaque
         /// as the page.
         /// </summary>
-        private void ChangeTransparency(double Bili)
+        private void ChangeTransparency(double opacity)
         {
             // BackgroundColor must be a color string ColorConverter can parse, or this throws.
-            Color findBrush = (Color)ColorConverter.ConvertFromString(Properties.Settings.Default.BackgroundColor);
+            Color backgroundColor = (Color)ColorConverter.ConvertFromString(Properties.Settings.Default.BackgroundColor);
 
-            TranslateWin.Background = new SolidColorBrush(Color.FromArgb((byte)(Bili * 255), findBrush.R, findBrush.G, findBrush.B));
+            TranslateWin.Background = new SolidColorBrush(Color.FromArgb((byte)(opacity * 255), backgroundColor.R, backgroundColor.G, backgroundColor.B));
             // 确保预览区域也有最小透明度（避免完全透明）
-            PreviewBorder.Background = new SolidColorBrush(Color.FromArgb((byte)Math.Min((Bili + 0.01) * 255, 255), findBrush.R, findBrush.G, findBrush.B));
+            PreviewBorder.Background = new SolidColorBrush(Color.FromArgb((byte)Math.Min((opacity + 0.01) * 255, 255), backgroundColor.R, backgroundColor.G, backgroundColor.B));
         }
 
         #region 语音识别事件处理
