@@ -1511,10 +1511,10 @@ namespace fenvolix.Pages
             switch(textType)
             {
                 case "1":
-                    prefix = $"{LanguageManager.GetLanguageByKey("TranslatePage_OriginalPrefix")}";
+                    prefix = LanguageManager.GetLanguageByKey("TranslatePage_OriginalPrefix");
                     break;
                 case "2":
-                    prefix = $"{LanguageManager.GetLanguageByKey("TranslatePage_TranslationPrefix")}";
+                    prefix = LanguageManager.GetLanguageByKey("TranslatePage_TranslationPrefix");
                     break;
                 default:
                     prefix = "";
@@ -2117,7 +2117,7 @@ namespace fenvolix.Pages
                 // 清空历史记录
                 ClearHistory();
 
-                // 解决方式 - 重新初始化开始全新的识别会话
+                // 重新初始化开始全新的识别会话
                 _currentAudioFilePath = null; // 确保强制创建新文件
 
                 // The audio path was cleared just above, so CreateHistoryFolder's continue check
@@ -2275,7 +2275,7 @@ namespace fenvolix.Pages
                                         {
                                             textBlock.Visibility = Visibility.Collapsed;
                                         }
-                                        break; // 这个break是针对case "Original"的
+                                        break;
                                     case "Translation":
                                         // 译文模式，隐藏原文
                                         if (textBlock.Name == _sourceTextName)
@@ -2286,7 +2286,7 @@ namespace fenvolix.Pages
                                         {
                                             textBlock.Visibility = Visibility.Visible;
                                         }
-                                        break; // 这个break是针对case "Translation"的
+                                        break;
                                     default:
                                         // In mode 5 the bilingual default still hides translation
                                         // lines, matching AddTranslationResult.
@@ -2298,7 +2298,7 @@ namespace fenvolix.Pages
                                         // 双语模式，显示所有文本
                                         textBlock.Visibility = Visibility.Visible;
 
-                                        break; // 这个break是针对default的
+                                        break;
                                 }
                             }
                         }
