@@ -62,20 +62,20 @@ namespace fenvolix.Utils
         private static DateTime? lastDetectionTime = null;
         private static readonly TimeSpan DetectionTimeLimit = TimeSpan.FromMinutes(5);
 
-        // 缓存区域URL字典
-        private static Dictionary<string, string> _cachedRegionTestUrls;
+        // 缓存区域代码字典
+        private static Dictionary<string, string> _cachedRegionCodes;
 
-        // 获取区域测试URL
-        private static Dictionary<string, string> GetRegionTestUrlsAsync()
+        // 获取区域代码
+        private static Dictionary<string, string> GetRegionCodes()
         {
             // The first list built from the server response is kept for the lifetime of the
             // process and never refreshed.
-            if (_cachedRegionTestUrls != null)
+            if (_cachedRegionCodes != null)
             {
-                return _cachedRegionTestUrls;
+                return _cachedRegionCodes;
             }
 
-            Dictionary<string, string> regionUrls = new Dictionary<string, string>();
+            Dictionary<string, string> regionCodes = new Dictionary<string, string>();
             HttpUtil.HttpPost("/meInfo/getAzureVoiceRegionList", "{}",
                 res =>
                 {
@@ -88,16 +88,16 @@ namespace fenvolix.Utils
                         {
                             // Keyed by display text with the region code as value. A repeated
                             // regionExplain overwrites the earlier entry.
-                            regionUrls[regionExplain] = regionCode;
+                            regionCodes[regionExplain] = regionCode;
                         }
                     }
-                    _cachedRegionTestUrls = regionUrls;
+                    _cachedRegionCodes = regionCodes;
                 },
                 res =>
                 {
                     // The built-in table is not stored in the cache, so the next call asks the
                     // server again.
-                    regionUrls = new Dictionary<string, string>
+                    regionCodes = new Dictionary<string, string>
                     {
                         { "东亚", "eastasia" },
                         { "西欧", "westeurope" },
@@ -107,7 +107,7 @@ namespace fenvolix.Utils
                     };
                 }
             );
-            return regionUrls;
+            return regionCodes;
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace fenvolix.Utils
                         // The text file is found by swapping the current file's extension for
                         // .txt. For example, renaming song.mp3 to "new" moves song.mp3 to new.mp3
                         // and song.txt to new.txt in the same folder.
-                        var jsonFilePath = Path.ChangeExtension(currentFilePath, ".txt");
+                        var txtFilePath = Path.ChangeExtension(currentFilePath, ".txt");
 
                         // Each file is moved only if it exists. File.Move throws if a file with
                         // the new name already exists, and that ends up in the catch below.
@@ -323,9 +323,9 @@ namespace fenvolix.Utils
                             File.Move(currentFilePath, newFilePath_mp3);
                         }
 
-                        if (File.Exists(jsonFilePath))
+                        if (File.Exists(txtFilePath))
                         {
-                            File.Move(jsonFilePath, newFilePath_txt);
+                            File.Move(txtFilePath, newFilePath_txt);
                         }
 
                         MessageManager.Success(LanguageManager.GetLanguageByKey("WindowUtils_RenameSuccess"));
@@ -634,8 +634,7 @@ namespace fenvolix.Utils
             // return without probing. A run that shows the window always probes.
             if (!showWindow && lastDetectionTime.HasValue && (DateTime.Now - lastDetectionTime.Value) < DetectionTimeLimit)
             {
-                var time = DetectionTimeLimit.TotalMinutes;
-                Console.WriteLine(time + "分钟内检测过延迟数据，不在重复检测");
+                Console.WriteLine(DetectionTimeLimit.TotalMinutes + "分钟内检测过延迟数据，不在重复检测");
                 return;
             }
 
@@ -658,7 +657,7 @@ namespace fenvolix.Utils
             var cts = latencyCts;
             bool connection = false;
 
-            var regionTestUrls = GetRegionTestUrlsAsync();
+            var regionCodes = GetRegionCodes();
 
             var regionBlocks = new Dictionary<string, TextBlock>();
             var progressBlocks = new Dictionary<string, ProgressBar>();
@@ -726,7 +725,7 @@ namespace fenvolix.Utils
 
                 latencyTestWindow.Show();
 
-                foreach (var kv in regionTestUrls)
+                foreach (var kv in regionCodes)
                 {
                     latencyStats[kv.Key] = new List<long>();
                     var row = new Grid
@@ -786,7 +785,7 @@ namespace fenvolix.Utils
                 // Every region gets a sample list in both modes, so probe callbacks can index
                 // latencyStats without a missing-key check. The text and progress dictionaries
                 // exist only when the window is shown and are touched only under showWindow.
-                foreach (var kv in regionTestUrls)
+                foreach (var kv in regionCodes)
                 {
                     latencyStats[kv.Key] = new List<long>();
                 }
@@ -797,7 +796,7 @@ namespace fenvolix.Utils
                 int stableCount = 0;
                 while (!cts.IsCancellationRequested)
                 {
-                    foreach (var kv in regionTestUrls)
+                    foreach (var kv in regionCodes)
                     {
                         string region = kv.Key;
                         string url = "https://" + kv.Value + ".api.cognitive.microsoft.com/";
@@ -816,7 +815,7 @@ namespace fenvolix.Utils
                                 // cancellation gives -1.
                                 using (var httpClient = new System.Net.Http.HttpClient())
                                 {
-                                    var resp = await httpClient.GetAsync(url, cts.Token);
+                                    await httpClient.GetAsync(url, cts.Token);
                                     sw.Stop();
                                     latency = sw.ElapsedMilliseconds;
                                 }
@@ -915,7 +914,7 @@ namespace fenvolix.Utils
                                 var jsonData = new JObject();
                                 // The dictionary maps display text to region code, so the code,
                                 // not the display text, is what gets sent to the server.
-                                jsonData["regionCode"] = regionTestUrls[bestRegion.Region];
+                                jsonData["regionCode"] = regionCodes[bestRegion.Region];
                                 HttpUtil.HttpPost("/meInfo/updateRegionCode", jsonData, null, null);
                                 
                                 // The timestamp is set only after a best region has been reported.
