@@ -717,7 +717,7 @@ namespace fenvolix.Utils
             {
                 // The hold timer starts only after the 200 ms fade-in completes, so every toast
                 // stays fully visible for 3 s.
-                var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+                var timer = new DispatcherTimer { Interval = duration };
                 timer.Tick += (sender, args) =>
                 {
                     timer.Stop();
