@@ -24,10 +24,10 @@ namespace fenvolix.Pages
             public string LanguageName { get; set; } = string.Empty;
 
             [JsonPropertyName("languageName_en")]
-            public string languageNameEn { get; set; } = string.Empty;
+            public string LanguageNameEn { get; set; } = string.Empty;
 
             [JsonPropertyName("languageName_zh-TW")]
-            public string languageNameZhTW { get; set; } = string.Empty;
+            public string LanguageNameZhTW { get; set; } = string.Empty;
 
             [JsonPropertyName("languageInitial")]
             public string LanguageInitial { get; set; } = string.Empty;
@@ -57,8 +57,8 @@ namespace fenvolix.Pages
                     // The setting is read on every get, and no change is raised for this property.
                     // Names stored in the selection lists keep the text shown at pick time.
                     var langSetting = fenvolix.Properties.Settings.Default.Language;
-                    if (langSetting == "zh-TW") return languageNameZhTW;
-                    if (langSetting == "en") return languageNameEn;
+                    if (langSetting == "zh-TW") return LanguageNameZhTW;
+                    if (langSetting == "en") return LanguageNameEn;
                     return LanguageName;
                 }
             }
@@ -214,8 +214,7 @@ namespace fenvolix.Pages
                 _groupOffsets.Clear();
                 
                 // 获取所有分组
-                var itemsControl = LanguageList;
-                var groups = CollectionViewSource.GetDefaultView(itemsControl.ItemsSource).Groups;
+                var groups = CollectionViewSource.GetDefaultView(LanguageList.ItemsSource).Groups;
                 
                 if (groups == null)
                     return;
@@ -224,7 +223,7 @@ namespace fenvolix.Pages
                 foreach (CollectionViewGroup group in groups)
                 {
                     // 获取分组对应的容器
-                    var container = itemsControl.ItemContainerGenerator.ContainerFromItem(group);
+                    var container = LanguageList.ItemContainerGenerator.ContainerFromItem(group);
                     if (container is FrameworkElement groupElement)
                     {
                         // 获取此分组元素相对于ScrollViewer的位置
