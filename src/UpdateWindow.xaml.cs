@@ -131,7 +131,7 @@ namespace fenvolix
                             {
                                 try
                                 {
-                                    DownloadProgress.Value = (double)e.ProgressPercentage;
+                                    DownloadProgress.Value = e.ProgressPercentage;
                                     DownloadStatus.Text = string.Format(
                                         LanguageManager.GetLanguageByKey("UpdateWindow_DownloadProgress"),
                                         e.ProgressPercentage);
