@@ -180,9 +180,6 @@ namespace fenvolix.Utils
                     {
                         try
                         {
-                            // 读取线程的单元状态
-                            Thread.CurrentThread.GetApartmentState();
-
                             // 创建一个新的SynchronizationContext以确保异步操作正确完成
                             SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
 
@@ -297,13 +294,11 @@ namespace fenvolix.Utils
                 }
 
                 // 创建WebView2环境，使用默认的Edge运行时
-                CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(
+                return await CoreWebView2Environment.CreateAsync(
                     null, // 使用默认的WebView2运行时
                     userDataFolder,
                     options
                 );
-
-                return environment;
             }
             catch (Exception ex)
             {
