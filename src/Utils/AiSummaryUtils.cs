@@ -98,14 +98,14 @@ namespace fenvolix.Utils
                     // The server receives UTF-8 bytes as Base64, e.g. "ab" is sent as "YWI=".
                     string base64Content = Convert.ToBase64String(Encoding.UTF8.GetBytes(fullContent));
                     // 构建请求JSON对象
-                    JObject result = new JObject();
-                    result["inputContent"] = base64Content; // Base64编码的对话内容
-                    HttpUtil.HttpPost($"/aiTextSummary/createSummaryTask", result, (res) =>
+                    JObject requestBody = new JObject();
+                    requestBody["inputContent"] = base64Content; // Base64编码的对话内容
+                    HttpUtil.HttpPost("/aiTextSummary/createSummaryTask", requestBody, (res) =>
                     {
-                        var newLinkj = JToken.Parse(res);
+                        var summaryResult = JToken.Parse(res);
                         // The response must carry summaryH5Url; if the key is absent the indexer
                         // yields null and ToString throws.
-                        var summaryH5Url = newLinkj["summaryH5Url"].ToString();
+                        var summaryH5Url = summaryResult["summaryH5Url"].ToString();
 
                         // 创建网页内容页面
                         var contentPage = LoginWindowUtils.CreateWebContentPage(summaryH5Url);
