@@ -19,7 +19,7 @@ namespace fenvolix
             // 合并当前语言的字典
             LanguageManager.Instance.LoadDefaultLanguage();
 
-            if (LoginWindowUtils.CheckIsLogin())
+            if (LoginWindowUtils.IsLoginRequired())
             {
                 LoginWindowUtils.CreateLoginWindow(false);
             }

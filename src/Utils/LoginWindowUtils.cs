@@ -46,7 +46,7 @@ namespace fenvolix.Utils
         /// <summary>
         /// Returns true when no token is stored.
         /// </summary>
-        public static bool CheckIsLogin()
+        public static bool IsLoginRequired()
         {
             if (string.IsNullOrEmpty(Settings.Default.Token))
             {
