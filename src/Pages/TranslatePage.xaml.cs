@@ -666,7 +666,7 @@ namespace fenvolix.Pages
             // it.
             using (MMDevice captureDevice = AudioDeviceManager.GetSelectAudioEndpoint())
             {
-                bool isComputerAudioSelected = Convert.ToBoolean(Properties.Settings.Default.IsComputerAudioSelected);
+                bool isComputerAudioSelected = Properties.Settings.Default.IsComputerAudioSelected;
 
                 if (isComputerAudioSelected)
                 {
@@ -841,7 +841,7 @@ namespace fenvolix.Pages
 
                     // Started last, so the first captured buffers find a recognizer and push
                     // stream already in place.
-                    if (Convert.ToBoolean(Properties.Settings.Default.IsComputerAudioSelected))
+                    if (Properties.Settings.Default.IsComputerAudioSelected)
                     {
                         _wasapiLoopbackCapture?.StartRecording();
                     }
@@ -1634,7 +1634,7 @@ namespace fenvolix.Pages
             var translatedTextBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Properties.Settings.Default.TranslationTextColor));
             // Font size is read from settings for each entry, so later entries use the current
             // value without waiting for ApplySettings.
-            double fontSize = Convert.ToDouble(Properties.Settings.Default.FontSize);
+            double fontSize = Properties.Settings.Default.FontSize;
 
             // 原文文本
             TextBlock sourceTextBlock = new TextBlock
@@ -2235,7 +2235,7 @@ namespace fenvolix.Pages
                 string subtitleType = _costType == "5" ? string.Empty : Properties.Settings.Default.SubtitleType;
                 var sourceTextBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Properties.Settings.Default.OriginalTextColor));
                 var translatedTextBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Properties.Settings.Default.TranslationTextColor));
-                double fontSize = Convert.ToDouble(Properties.Settings.Default.FontSize);
+                double fontSize = Properties.Settings.Default.FontSize;
 
                 // 更新历史记录面板
                 foreach (var child in TranslationHistoryPanel.Children)
@@ -2408,7 +2408,7 @@ namespace fenvolix.Pages
         /// </summary>
         private async Task StartNewTranslation()
         {
-            bool isComputerAudioSelected = Convert.ToBoolean(Properties.Settings.Default.IsComputerAudioSelected);
+            bool isComputerAudioSelected = Properties.Settings.Default.IsComputerAudioSelected;
 
             if (!AudioDeviceManager.HasDefaultDevice(isComputerAudioSelected))
             {
@@ -2719,7 +2719,7 @@ namespace fenvolix.Pages
 
         private void UpdateAudioSourceDisplay()
         {
-            bool isComputerAudioSelected = Convert.ToBoolean(Properties.Settings.Default.IsComputerAudioSelected);
+            bool isComputerAudioSelected = Properties.Settings.Default.IsComputerAudioSelected;
             AudioSourceText.Text = isComputerAudioSelected ? LanguageManager.GetLanguageByKey("TranslatePage_RecognizeComputerSound") : LanguageManager.GetLanguageByKey("TranslatePage_RecognizeMicrophoneSound");
         }
 

@@ -59,7 +59,7 @@ namespace fenvolix.Utils
         {
             try
             {
-                bool isComputerAudio = Convert.ToBoolean(Properties.Settings.Default.IsComputerAudioSelected);
+                bool isComputerAudio = Properties.Settings.Default.IsComputerAudioSelected;
 
                 // 单例模式获取枚举器
                 var enumerator = GetDeviceEnumerator();

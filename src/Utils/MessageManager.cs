@@ -469,7 +469,7 @@ namespace fenvolix.Utils
         {
             // Only success notices honour the PopupNotification setting. Warnings, errors and info
             // always queue.
-            if(!Convert.ToBoolean(Properties.Settings.Default.PopupNotification))
+            if(!Properties.Settings.Default.PopupNotification)
             {
                 return;
             }
