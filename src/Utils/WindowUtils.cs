@@ -500,7 +500,7 @@ namespace fenvolix.Utils
         }
 
         /// <summary>
-        /// 复制文本到剪贴板 - 增强版，支持重试机制
+        /// 复制文本到剪贴板，支持重试机制
         /// </summary>
         /// <param name="text">要复制的文本</param>
         /// <param name="maxRetries">最大重试次数</param>
